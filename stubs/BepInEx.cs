@@ -11,16 +11,13 @@ namespace BepInEx
     [AttributeUsage(AttributeTargets.Class)]
     public sealed class BepInPlugin : Attribute
     {
+        /// <summary>Only the GUID is used here: it names the settings file.</summary>
         public BepInPlugin(string guid, string name, string version)
         {
             GUID = guid;
-            Name = name;
-            Version = new Version(version);
         }
 
         public string GUID { get; }
-        public string Name { get; }
-        public Version Version { get; }
     }
 
     public abstract class BaseUnityPlugin : MonoBehaviour
