@@ -99,7 +99,7 @@ namespace SkillPenaltyFix
                     categoryLosses.Add(category, loss);
                 }
 
-                var protectOne = TakeLegacy("Advanced", "ProtectLevel100Skills", false);
+                var protect = TakeLegacy("Advanced", "ProtectLevel100Skills", false);
                 var overflow = TakeLegacy("Advanced", "AllowBonusEffectsAbove100", false);
                 var cap = TakeLegacy("Advanced", "MaxEffectiveSkillLevel", 120);
                 protect100 = config.Bind("Advanced", "Protect level 100 skills", false,
@@ -111,7 +111,7 @@ namespace SkillPenaltyFix
                         "Maximum skill used by supported effects when bonus effects above 100 are allowed.",
                         new AcceptableValueRange<int>(100, 120)));
                 // Old settings override only when they differ from their defaults.
-                if (protectOne) protect100.Value = true;
+                if (protect) protect100.Value = true;
                 if (overflow) allowBonusOverflow.Value = true;
                 if (cap != 120) maxEffectiveLevel.Value = cap;
 
@@ -119,17 +119,17 @@ namespace SkillPenaltyFix
                 {
                     // Three built-ins use a spaced name as their new key; the rest use the enum
                     // name.
-                    string legacySection = mapping.Key == Skills.SkillType.BloodMagic ? "Blood Magic"
+                    string settingKey = mapping.Key == Skills.SkillType.BloodMagic ? "Blood Magic"
                         : mapping.Key == Skills.SkillType.ElementalMagic ? "Elemental Magic"
                         : mapping.Key == Skills.SkillType.WoodCutting ? "Wood Cutting"
                         : mapping.Key.ToString();
-                    string key = mapping.Key.ToString();
+                    string enumKey = mapping.Key.ToString();
                     // For the spaced names, an old "Skills" value under the enum name becomes the
                     // fallback for the old spaced key read in BindSkill. If only Skills.BloodMagic
                     // = 10 exists, "Blood Magic" starts at "10".
-                    float legacyLoss = key == legacySection ? 5f : TakeLegacy("Skills", key, 5f);
+                    float legacyLoss = enumKey == settingKey ? 5f : TakeLegacy("Skills", enumKey, 5f);
                     skills.Add(mapping.Key, (mapping.Value, BindSkill(
-                        "Skill penalties", "Skills", legacySection,
+                        "Skill penalties", "Skills", settingKey,
                         $"Category: {mapping.Value}.", legacyLoss)));
                 }
             }
@@ -158,7 +158,7 @@ namespace SkillPenaltyFix
             }
 
             // The numeric skill id serves as the config key for modded skills.
-            var source = ((int)definition.m_skill).ToString(CultureInfo.InvariantCulture);
+            var key = ((int)definition.m_skill).ToString(CultureInfo.InvariantCulture);
             var description = definition.m_description ?? "";
             // The text after "$skilldesc_" picks the category; anything unrecognised goes to
             // Modded.
@@ -171,7 +171,7 @@ namespace SkillPenaltyFix
                 "jewelcrafting" => Category.Crafting,
                 _ => Category.Modded
             };
-            var name = localize?.Invoke("$skill_" + source);
+            var name = localize?.Invoke("$skill_" + key);
             // A localized name starting with "$" or "[" is treated as unresolved and ignored.
             if (!string.IsNullOrWhiteSpace(name) && !name.StartsWith("$") && !name.StartsWith("["))
                 descriptionKey = name;
@@ -186,7 +186,7 @@ namespace SkillPenaltyFix
             try
             {
                 skills.Add(definition.m_skill, (category, BindSkill(
-                    "Modded skill penalties", "Modded Skills", source,
+                    "Modded skill penalties", "Modded Skills", key,
                     $"{descriptionKey} (category: {category}).")));
             }
             finally
