@@ -127,7 +127,8 @@ namespace SkillPenaltyFix
                     // For the spaced names, an old "Skills" value under the enum name becomes the
                     // fallback for the old spaced key read in BindSkill. If only Skills.BloodMagic
                     // = 10 exists, "Blood Magic" starts at "10".
-                    float legacyLoss = enumKey == settingKey ? 5f : TakeLegacy("Skills", enumKey, 5f);
+                    float legacyLoss = enumKey == settingKey
+                        ? DefaultPenalty : TakeLegacy("Skills", enumKey, DefaultPenalty);
                     skills.Add(mapping.Key, (mapping.Value, BindSkill(
                         "Skill penalties", "Skills", settingKey,
                         $"Category: {mapping.Value}.", legacyLoss)));
