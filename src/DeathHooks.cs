@@ -53,13 +53,13 @@ namespace SkillPenaltyFix
                 typeof(ZoneSystem), nameof(ZoneSystem.GetGlobalKey),
                 new[] { typeof(GlobalKeys) });
             // Single throws unless exactly one GetGlobalKey(GlobalKeys) call is preceded by the
-            // constant 22, so a differently laid out OnDeath fails the patch.
+            // DeathSkillsReset constant, so a differently laid out OnDeath fails the patch.
             var resetGate = codes
                 .Select((code, index) => new { code, index })
                 .Single(entry =>
                     entry.index > 0
                     && entry.code.Calls(globalKey)
-                    && codes[entry.index - 1].LoadsConstant(22L)).code;
+                    && codes[entry.index - 1].LoadsConstant((long)GlobalKeys.DeathSkillsReset)).code;
 
             var onDeath = AccessTools.DeclaredMethod(
                 typeof(Skills), nameof(Skills.OnDeath));
