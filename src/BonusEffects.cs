@@ -191,7 +191,7 @@ namespace SkillPenaltyFix
         {
             var values = instructions.ToList();
             var factor = AccessTools.Method(
-                typeof(Skills), "GetSkillFactor");
+                typeof(Skills), nameof(Skills.GetSkillFactor));
             var clamp = AccessTools.Method(
                 typeof(Mathf), nameof(Mathf.Clamp01));
             var assignment = values.FindIndex(code => code.Calls(factor));

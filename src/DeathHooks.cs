@@ -95,7 +95,7 @@ namespace SkillPenaltyFix
         {
             var codes = instructions.ToList();
             var lower = AccessTools.DeclaredMethod(
-                typeof(Skills), "LowerAllSkills");
+                typeof(Skills), nameof(Skills.LowerAllSkills));
             ReplaceCall(
                 codes.Single(code => code.Calls(lower)),
                 nameof(ApplyConfiguredLoss));
