@@ -14,7 +14,7 @@ namespace SkillPenaltyFix
             // skips, instead of counting levels forever.
             if (!float.IsFinite(level) || !float.IsFinite(accumulator))
             {
-                return (double)level + accumulator;
+                return level + accumulator;
             }
 
             var whole = (float)Math.Floor(level);
